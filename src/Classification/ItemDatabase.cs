@@ -109,7 +109,7 @@ namespace CheckMyStuff.Classification
                     TaxonomySubsubcategory = item.Path.Length > 3 ? item.Path[3] : string.Empty,
                     TaxonomyItem = item.Path.Length > 4 ? item.Path[4] : string.Empty,
                     ClassificationStatus = item.Reason != null && (item.Reason.StartsWith("Explicit", System.StringComparison.Ordinal)
-                        || item.Reason.Contains("user")) ? ClassificationStatus.UserOverride : ClassificationStatus.Explicit,
+                        || item.Reason.Contains("user")) ? ClassificationStatus.ManualOverride : ClassificationStatus.AutoDerived,
                     Notes = item.Reason
                 };
                 records.Add(record.Prefab, record);

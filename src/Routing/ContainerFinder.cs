@@ -277,7 +277,7 @@ namespace CheckMyStuff.Routing
             if (!ChestLabelManager.TryRead(container, out state) || state == null)
             {
                 // Never materializes a default: this is a read-only depth probe.
-                state = new ChestLabelState(CheckMyStuffCategory.Misc, "AllTypes", false, null);
+                state = new ChestLabelState(CheckMyStuffCategory.Misc, "AllTypes", false, (ItemTaxonomyPath)null);
                 // The fallback state is never read by FindMatchingForItem, which gives an
                 // unreadable chest depth 0 from the false return.
                 return false;
