@@ -69,8 +69,5 @@ namespace TMPro
         }
 
         public void DeactivateInputField() => isFocused = false;
-
-        /// <summary>The player pressing Enter in the focused field.</summary>
-        public void Submit() { if (isFocused) onSubmit.Invoke(_text); }
     }
 }

@@ -44,10 +44,8 @@ namespace UnityEngine
             }
             else if (obj is Component component)
             {
-                if (component is MonoBehaviour mb && component.gameObject.activeInHierarchy && mb.Awoken) mb.Call("OnDisable");
                 component.gameObject.Components.Remove(component);
-                component.Destroyed = true;
-                if (component is MonoBehaviour behaviour && behaviour.Awoken) behaviour.Call("OnDestroy");
+                if (component is MonoBehaviour mb) { mb.SetLive(false); if (mb.Awoken) mb.Call("OnDestroy"); }
             }
             obj.Destroyed = true;
             Live.Remove(obj);
@@ -78,7 +76,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -122,7 +119,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public T GetComponent<T>() => (T)(object)Components.FirstOrDefault(c => c is T && !c.Destroyed);
-        public Component GetComponent(Type type) => Components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.Destroyed);
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -286,10 +282,8 @@ namespace UnityEngine
         public static int Min(int a, int b) => Math.Min(a, b);
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-    }
+    /// <summary>Named by the plug-in's usings; nothing of it is called.</summary>
+    public static class Debug { }
 
     public static class Resources
     {
@@ -345,7 +339,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action<T>> _listeners = new List<Action<T>>();
         public void AddListener(Action<T> call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke(T value) { foreach (Action<T> call in _listeners.ToArray()) call(value); }
     }
 }
