@@ -1064,6 +1064,7 @@ namespace CheckMyStuff.UI
         private static void HidePanel()
         {
             s_lastContainer = null;
+            s_syncedContainer = null;
             SetOptionsMode(OptionsMode.None);
             if (s_panel != null && s_panel.activeSelf)
             {

@@ -1053,12 +1053,12 @@ namespace CheckMyStuff.UI
         }
 
         /// <summary>
-        /// Clearing s_lastContainer makes the next Draw treat even the same chest as a switch, so
-        /// the search and options start fresh.
+        /// Clearing s_lastContainer and s_syncedContainer makes the next Draw treat even the same
+        /// chest as a switch, so the search and options start fresh and the texts are synced again.
         /// </summary>
         private static void HidePanel()
         {
-            s_lastContainer = null;
+            s_lastContainer = null; s_syncedContainer = null;
             ClearSearchField();
             SetOptionsMode(OptionsMode.None);
             if (s_panel != null && s_panel.activeSelf) s_panel.SetActive(false);
