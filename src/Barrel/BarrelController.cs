@@ -37,8 +37,7 @@ public sealed class BarrelController : MonoBehaviour, Hoverable, Interactable {
     /// 1600, which is within 2500, so the method returns true.
     /// </summary>
     public static bool HasSorterInRange(Vector3 position) {
-        const float radius = SortRadius;
-        float radiusSq = radius * radius;
+        const float radiusSq = SortRadius * SortRadius;
 
         StaleInstances.Clear();
         foreach (BarrelController barrel in Instances) {

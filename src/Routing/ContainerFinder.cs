@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using CheckMyStuff.Barrel;
 using CheckMyStuff.Classification;
 using UnityEngine;
 
@@ -125,8 +126,8 @@ namespace CheckMyStuff.Routing
         public static List<Container> FindMatchingForItem(Vector3 origin, CheckMyStuffCategory category, ItemTaxonomyPath itemPath, string legacySubcategory)
         {
             List<Container> matches = new List<Container>();
-            // Radius 50 world units, compared squared against sqrMagnitude to avoid square roots.
-            const float radiusSq = 50f * 50f;
+            // Sort radius compared squared against sqrMagnitude to avoid square roots.
+            const float radiusSq = BarrelController.SortRadius * BarrelController.SortRadius;
             for (int i = 0; i < Snapshot.Count; i++)
             {
                 Container container = Snapshot[i];
@@ -226,7 +227,7 @@ namespace CheckMyStuff.Routing
                 return;
             }
 
-            const float radiusSq = 50f * 50f;
+            const float radiusSq = BarrelController.SortRadius * BarrelController.SortRadius;
             for (int i = 0; i < Snapshot.Count; i++)
             {
                 Container container = Snapshot[i];

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using CheckMyStuff.Barrel;
 using CheckMyStuff.Classification;
 using Runeskald.Pure;
 using Runeskald.Shared;
@@ -64,10 +65,10 @@ namespace CheckMyStuff.Routing
         /// </summary>
         private static void OnChestsAnswered(Player player, Transform barrel, CheckMyStuffCategory? category, OwnershipBatchResult answer)
         {
-            // 2500 is 50 squared: the player must still be within 50 units of the barrel and still
-            // have guard-stone access there.
+            // The player must still be within the sort radius of the barrel and still have
+            // guard-stone access there.
             if (answer == null || player == null || barrel == null || player != Player.m_localPlayer
-                || (player.transform.position - barrel.position).sqrMagnitude > 2500f
+                || (player.transform.position - barrel.position).sqrMagnitude > BarrelController.SortRadius * BarrelController.SortRadius
                 || !PrivateArea.CheckAccess(barrel.position, 0f, false, false))
             {
                 return;
