@@ -16,6 +16,8 @@ namespace CheckMyStuff.Barrel;
 public sealed class BarrelController : MonoBehaviour, Hoverable, Interactable {
     public static BarrelController Active { get { return s_active; } }
     public const float SortRadius = 50f, UseDistance = 5f;
+    /// <summary>The sort radius squared, compared against sqrMagnitude to avoid square roots.</summary>
+    public const float SortRadiusSq = SortRadius * SortRadius;
     private const float HoldToStoreSeconds = 0.35f;
     /// <summary>
     /// Barrels that are enabled, added in OnEnable and removed on disable or destroy; destroyed
@@ -37,12 +39,10 @@ public sealed class BarrelController : MonoBehaviour, Hoverable, Interactable {
     /// 1600, which is within 2500, so the method returns true.
     /// </summary>
     public static bool HasSorterInRange(Vector3 position) {
-        const float radiusSq = SortRadius * SortRadius;
-
         StaleInstances.Clear();
         foreach (BarrelController barrel in Instances) {
             if (barrel == null) { StaleInstances.Add(barrel); continue; }
-            if ((barrel.transform.position - position).sqrMagnitude > radiusSq) continue;
+            if ((barrel.transform.position - position).sqrMagnitude > SortRadiusSq) continue;
 
             // Dead entries found before the first match are pruned even on this early return.
             RemoveStaleInstances();

@@ -126,12 +126,10 @@ namespace CheckMyStuff.Routing
         public static List<Container> FindMatchingForItem(Vector3 origin, CheckMyStuffCategory category, ItemTaxonomyPath itemPath, string legacySubcategory)
         {
             List<Container> matches = new List<Container>();
-            // Sort radius compared squared against sqrMagnitude to avoid square roots.
-            const float radiusSq = BarrelController.SortRadius * BarrelController.SortRadius;
             for (int i = 0; i < Snapshot.Count; i++)
             {
                 Container container = Snapshot[i];
-                if (container == null || (container.transform.position - origin).sqrMagnitude > radiusSq)
+                if (container == null || (container.transform.position - origin).sqrMagnitude > BarrelController.SortRadiusSq)
                 {
                     continue;
                 }
@@ -227,11 +225,10 @@ namespace CheckMyStuff.Routing
                 return;
             }
 
-            const float radiusSq = BarrelController.SortRadius * BarrelController.SortRadius;
             for (int i = 0; i < Snapshot.Count; i++)
             {
                 Container container = Snapshot[i];
-                if (container == null || (container.transform.position - origin).sqrMagnitude > radiusSq)
+                if (container == null || (container.transform.position - origin).sqrMagnitude > BarrelController.SortRadiusSq)
                 {
                     continue;
                 }

@@ -68,7 +68,7 @@ namespace CheckMyStuff.Routing
             // The player must still be within the sort radius of the barrel and still have
             // guard-stone access there.
             if (answer == null || player == null || barrel == null || player != Player.m_localPlayer
-                || (player.transform.position - barrel.position).sqrMagnitude > BarrelController.SortRadius * BarrelController.SortRadius
+                || (player.transform.position - barrel.position).sqrMagnitude > BarrelController.SortRadiusSq
                 || !PrivateArea.CheckAccess(barrel.position, 0f, false, false))
             {
                 return;
